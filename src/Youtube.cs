@@ -329,7 +329,10 @@ namespace YouTubeLibrary
                 throw new AuthenticationFailedException();
             }
 
-            // Handle upload events
+            // Handle upload events; removed first so a later upload on the same service calls each
+            // handler once
+            _request.Service.AsyncOperationProgress -= UploadProgress;
+            _request.Service.AsyncOperationCompleted -= UploadCompleted;
             _request.Service.AsyncOperationProgress += UploadProgress;
             _request.Service.AsyncOperationCompleted += UploadCompleted;
 
