@@ -29,7 +29,7 @@ namespace YouTubeLibrary
         /// Builds a YouTubeCategory for each category element; any other element is delegated to a
         /// fresh YouTubeCategory so its parsing rules apply.
         /// </summary>
-        public override AtomBase CreateAtomSubElement(System.Xml.XmlReader reader, AtomFeedParser parser)
+        public override AtomBase CreateAtomSubElement(XmlReader reader, AtomFeedParser parser)
         {
             if (reader == null)
             {
@@ -39,13 +39,11 @@ namespace YouTubeLibrary
             {
                 throw new ArgumentNullException("parser");
             }
-            var localName = reader.LocalName;
-            if (localName.Equals(parser.Nametable.Category))
+            if (reader.LocalName.Equals(parser.Nametable.Category))
             {
                 return new YouTubeCategory();
             }
-            YouTubeCategory fallback = new YouTubeCategory();
-            return fallback.CreateAtomSubElement(reader, parser);
+            return new YouTubeCategory().CreateAtomSubElement(reader, parser);
         }
 
         public override string XmlName
@@ -370,8 +368,7 @@ namespace YouTubeLibrary
                         video.YouTubeEntry.Private = false;
                         XmlDocument doc = new XmlDocument();
                         XmlDocumentFragment fragment = doc.CreateDocumentFragment();
-                        string ytVersion = "http://gdata.youtube.com/schemas/2007";
-                        fragment.InnerXml = "<yt:accessControl xmlns:yt='" + ytVersion + "' action='list' permission='denied'/>";
+                        fragment.InnerXml = "<yt:accessControl xmlns:yt='http://gdata.youtube.com/schemas/2007' action='list' permission='denied'/>";
                         video.YouTubeEntry.ExtensionElements.Add(new XmlExtension(fragment));
 
                         break;
@@ -438,8 +435,7 @@ namespace YouTubeLibrary
             try
             {
                 string videoId = GetVideoId();
-                embed = _embedCode;
-                embed = embed.Replace(_embedVideoId, videoId);
+                embed = _embedCode.Replace(_embedVideoId, videoId);
             }
             catch (GetVideoIdFailedException)
             {
@@ -512,8 +508,7 @@ namespace YouTubeLibrary
                 // labels.
                 if (isValid) // Only use if allowed, otherwise defaults to English
                 {
-                    string localizedLoc = "?hl=" + langCode;
-                    location += localizedLoc;
+                    location += "?hl=" + langCode;
                 }
 
                 // Get categories
@@ -567,8 +562,7 @@ namespace YouTubeLibrary
             // It is not our responsibility if this event has not been subscribed to.
             if (UploadProgressHandler != null)
             {
-                double precentage = e.ProgressPercentage / 100.0;
-                UploadProgressHandler.Invoke(precentage);
+                UploadProgressHandler.Invoke(e.ProgressPercentage / 100.0);
             }
         }
     }
