@@ -302,10 +302,6 @@ namespace YouTubeLibrary
                     throw;
                 }
             }
-            catch (Exception)
-            {
-                throw;
-            }
         }
 
         /// <summary>
