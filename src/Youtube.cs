@@ -253,7 +253,7 @@ namespace YouTubeLibrary
         /// <summary>Callback for when upload is completed.</summary>
         public UploadCompleteEvent UploadCompletedHandler { get; set; }
 
-        public delegate void UploadProgressEvent(double progressPrecent);
+        public delegate void UploadProgressEvent(double progressFraction);
         public delegate void UploadCompleteEvent(YouTubeLib lib, Exception error, bool wasCancelled);
 
         /// <summary>
